@@ -63,9 +63,14 @@ namespace Dock.Automation {
 
     /// <summary>
     /// Ignore mode keeps this call from re-entering GetInterface below, which itself calls
-    /// DispatchPointer and would otherwise recurse.
+    /// DispatchPointer and would otherwise recurse. Mono has no three-argument overload (it throws
+    /// NotImplementedException) and never consults ICustomQueryInterface, so there the
+    /// two-argument overload cannot recurse and is used instead.
     /// </summary>
-    public IntPtr DispatchPointer() => Marshal.GetComInterfaceForObject(this, typeof(IRawDispatch), CustomQueryInterfaceMode.Ignore);
+    public IntPtr DispatchPointer() {
+      try { return Marshal.GetComInterfaceForObject(this, typeof(IRawDispatch), CustomQueryInterfaceMode.Ignore); }
+      catch (NotImplementedException) { return Marshal.GetComInterfaceForObject(this, typeof(IRawDispatch)); }
+    }
 
     [DllImport("oleaut32.dll")] private static extern int CreateErrorInfo(out ICreateErrorInfo errorInfo);
     [DllImport("oleaut32.dll")] private static extern int SetErrorInfo(uint reserved, IntPtr errorInfo);
@@ -115,7 +120,7 @@ namespace Dock.Automation {
       Trace.Write(string.Format("{0} Invoke {1} flags={2} -> {3}", cls.Name, dispId, flags, member?.Name ?? "NOT FOUND"));
       if (member == null) return DISP_E_MEMBERNOTFOUND;
       // _NewEnum is answered here and never reaches the broker.
-      if (member.DispId == Surface.DISPID_NEWENUM) return NewEnum(result);
+      if (member.DispId == Surface.DispIdNewEnum) return NewEnum(result);
 
       var put = (flags & (DISPATCH_PROPERTYPUT | DISPATCH_PROPERTYPUTREF)) != 0;
       if (put && !member.Put) return DISP_E_MEMBERNOTFOUND; // a put nothing declares is not this object's to take
