@@ -13,8 +13,7 @@ public class ServerTests
         {
             using var sidecar = new Sidecar();
             var ready = sidecar.Serve("--typelib", "memory");
-            Assert.Equal(sidecar.Process!.Id, (int)ready["pid"]!);
-            Assert.Equal("""{"ready":true,"pid":%,"typelib":"loaded"}""".Replace("%", ready["pid"]!.ToString()), ready.ToJsonString());
+            Assert.Equal($$"""{"ready":true,"pid":{{sidecar.Process!.Id}},"typelib":"loaded"}""", ready.ToJsonString());
             Assert.Equal("ok obj:1", sidecar.Ask("active"));
             Assert.Equal("ok str:\"Dock\"", sidecar.Ask("get 1 Name", Sidecar.Ok("""{"t":"str","v":"Dock"}""")));
             Assert.Equal(App, sidecar.Calls[0]["handle"]!.ToJsonString());

@@ -925,6 +925,13 @@ static void print_error_info(FILE *out)
 typedef HRESULT (*GetIDsOfNames)(void *, const GUID *, WCHAR **, uint32_t, uint32_t, int32_t *);
 typedef HRESULT (*Invoke)(void *, int32_t, const GUID *, uint32_t, uint16_t, DISPPARAMS *, VARIANT *, EXCEPINFO *, uint32_t *);
 
+/* The ":=" of a named argument (Name:=value), or NULL for a positional one. */
+static char *named_at(char *tok)
+{
+    char *eq = strstr(tok, ":="), *quote = strchr(tok, '"');
+    return eq && (!quote || eq < quote) ? eq : NULL;
+}
+
 /* get/put/putref: GetIDsOfNames for the member and the named arguments, then Invoke. */
 static void call(FILE *out, void *disp, int flags, char **tok, int ntok)
 {
@@ -933,12 +940,12 @@ static void call(FILE *out, void *disp, int flags, char **tok, int ntok)
     VARIANT args[32];
     int nnamed = 0, npos = 0, put = flags & 12;
     if (ntok < 1 || ntok > 32 || (put && ntok != 2)) { fputs("hr 0x80070057", out); return; }
-    for (int i = 1; i < ntok; i++) nnamed += strstr(tok[i], ":=") && tok[i][0] != 's' ? 1 : 0;
+    for (int i = 1; i < ntok; i++) nnamed += named_at(tok[i]) ? 1 : 0;
     npos = ntok - 1 - nnamed;
     int ok = 1, named = 0, pos = 0;
     names[0] = bstr(tok[0]);
     for (int i = 1; i < ntok; i++) {
-        char *eq = tok[i][0] != 's' ? strstr(tok[i], ":=") : NULL;
+        char *eq = named_at(tok[i]);
         if (eq) {
             *eq = 0;
             names[1 + named] = bstr(tok[i]);
