@@ -90,7 +90,7 @@ public static class Registration
         return LoadRegTypeLib(ref libid, Surface.Major, Surface.Minor, 0, out var lib) >= 0 ? lib : null;
     }
 
-    static void Check(int hr, string what)
+    internal static void Check(int hr, string what)
     {
         // HRESULTs below zero are failures; success codes such as S_FALSE pass.
         if (hr < 0) throw new COMException(what + " failed", hr);

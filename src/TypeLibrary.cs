@@ -7,6 +7,7 @@ namespace Dock.Automation;
 // Imported inside the namespace so that its FUNCDESC, TYPEKIND and the like win over the older
 // types of the same names in System.Runtime.InteropServices.
 using System.Runtime.InteropServices.ComTypes;
+using static Registration;
 
 public static class TypeLibrary
 {
@@ -116,11 +117,6 @@ public static class TypeLibrary
         _ when Surface.IsClass(type) => VT_DISPATCH,
         _ => VT_VARIANT,
     };
-
-    static void Check(int hr, string what)
-    {
-        if (hr < 0) throw new COMException(what + " failed", hr);
-    }
 
     [ComImport, Guid("0002040F-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     interface ICreateTypeLib2

@@ -345,14 +345,19 @@ static HRESULT cti_SetFuncAndParamNames(Face *f, unsigned index, WCHAR **names, 
 
 static HRESULT layout(void) { return S_OK; }
 
+/* Every vtable: IUnknown, then E_NOTIMPL but for the methods that the project calls. */
+static Fn cei_vtbl[8], ei_vtbl[8], ctx_vtbl[7];
+static void error_info_methods(void);
+
 __attribute__((constructor)) static void vtables(void)
 {
-    Fn *all[] = {ctl_vtbl, tl_vtbl, cti_vtbl, ti_vtbl};
-    int sizes[] = {17, 13, 26, 22};
-    for (int v = 0; v < 4; v++) {
+    Fn *all[] = {ctl_vtbl, tl_vtbl, cti_vtbl, ti_vtbl, cei_vtbl, ei_vtbl, ctx_vtbl};
+    int sizes[] = {17, 13, 26, 22, 8, 8, 7};
+    for (int v = 0; v < 7; v++) {
         all[v][0] = (Fn)obj_qi, all[v][1] = (Fn)obj_addref, all[v][2] = (Fn)obj_release;
         for (int i = 3; i < sizes[v]; i++) all[v][i] = notimpl;
     }
+    error_info_methods();
     ctl_vtbl[3] = (Fn)ctl_CreateTypeInfo, ctl_vtbl[4] = (Fn)ctl_SetName, ctl_vtbl[5] = (Fn)ctl_SetVersion;
     ctl_vtbl[6] = (Fn)ctl_SetGuid, ctl_vtbl[7] = (Fn)ctl_SetDocString, ctl_vtbl[10] = (Fn)ctl_SetLcid;
     ctl_vtbl[12] = (Fn)ctl_SaveAllChanges;
@@ -377,21 +382,19 @@ static char *rest(char *line, int skip)
     return strdup(line ? line : "");
 }
 
-HRESULT LoadTypeLibEx(const WCHAR *file, int regkind, void **out)
+/* Reads a library back from the stand-in's file; any other file fails. */
+static HRESULT load(const char *path, void **out)
 {
-    (void)regkind;
-    char *path = u8(file), line[4096], g[64];
+    char line[4096], g[64];
     FILE *in = fopen(path, "r");
     *out = NULL;
     if (!in || !fgets(line, sizeof line, in) || strncmp(line, MAGIC, sizeof MAGIC - 1) != 0) {
         if (in) fclose(in);
-        free(path);
         return TYPE_E_CANTLOADLIBRARY;
     }
     Lib *l = lib_new();
     Info *t = NULL;
     l->loaded = realpath(path, NULL);
-    free(path);
     while (fgets(line, sizeof line, in)) {
         line[strcspn(line, "\n")] = 0;
         Func fn;
@@ -416,6 +419,15 @@ HRESULT LoadTypeLibEx(const WCHAR *file, int regkind, void **out)
     fclose(in);
     *out = &l->obj.faces[1];
     return S_OK;
+}
+
+HRESULT LoadTypeLibEx(const WCHAR *file, int regkind, void **out)
+{
+    (void)regkind;
+    char *path = u8(file);
+    HRESULT hr = load(path, out);
+    free(path);
+    return hr;
 }
 
 /* stdole2.tlb gives the OLE Automation library, which here holds IDispatch alone. */
@@ -554,9 +566,8 @@ HRESULT LoadRegTypeLib(const GUID *libid, uint16_t major, uint16_t minor, int lc
         sprintf(sub, "%s\\0\\%s", key, i ? "win64" : "win32");
         char *path = reg_get(sub);
         if (!path) continue;
-        WCHAR *w = bstr(path);
-        HRESULT hr = LoadTypeLibEx(w, 2, out);
-        free_bstr(w), free(path);
+        HRESULT hr = load(path, out);
+        free(path);
         return hr;
     }
     return TYPE_E_LIBNOTREGISTERED;
@@ -566,7 +577,6 @@ HRESULT LoadRegTypeLib(const GUID *libid, uint16_t major, uint16_t minor, int lc
  * keeps it for the calling thread. */
 
 typedef struct { Obj obj; GUID guid; char *source, *description; } ErrInfo;
-static Fn cei_vtbl[8], ei_vtbl[8], ctx_vtbl[7];
 static __thread void *thread_error;
 #define ERR(f) ((ErrInfo *)(f)->self)
 
@@ -581,14 +591,8 @@ static HRESULT ei_GetGUID(Face *f, GUID *g) { *g = ERR(f)->guid; return S_OK; }
 static HRESULT ei_GetSource(Face *f, WCHAR **s) { *s = bstr(ERR(f)->source ? ERR(f)->source : ""); return S_OK; }
 static HRESULT ei_GetDescription(Face *f, WCHAR **s) { *s = bstr(ERR(f)->description ? ERR(f)->description : ""); return S_OK; }
 
-__attribute__((constructor)) static void vtables2(void)
+static void error_info_methods(void)
 {
-    Fn *all[] = {cei_vtbl, ei_vtbl, ctx_vtbl};
-    int sizes[] = {8, 8, 7};
-    for (int v = 0; v < 3; v++) {
-        all[v][0] = (Fn)obj_qi, all[v][1] = (Fn)obj_addref, all[v][2] = (Fn)obj_release;
-        for (int i = 3; i < sizes[v]; i++) all[v][i] = notimpl;
-    }
     cei_vtbl[3] = (Fn)cei_SetGUID, cei_vtbl[4] = (Fn)cei_SetSource, cei_vtbl[5] = (Fn)cei_SetDescription;
     ei_vtbl[3] = (Fn)ei_GetGUID, ei_vtbl[4] = (Fn)ei_GetSource, ei_vtbl[5] = (Fn)ei_GetDescription;
 }
@@ -666,7 +670,7 @@ int CloseHandle(void *handle)
 
 /* ---- class objects and active objects, by CLSID */
 
-typedef struct { int used, suspended, fd; GUID clsid; void *unk; } ClassEntry;
+typedef struct { int used, fd; GUID clsid; void *unk; } ClassEntry; /* fd -1: suspended */
 typedef struct { int used; GUID clsid; void *unk; } ActiveEntry;
 typedef struct { int fd; GUID clsid; } Peer; /* a socket and the class it serves */
 static Peer conns[64];                         /* the clients' connections; fd 0 is a free slot */
@@ -703,7 +707,7 @@ static HRESULT listen_on(ClassEntry *e)
         return (HRESULT)0x80070005; /* E_ACCESSDENIED */
     }
     pthread_detach(thread);
-    e->fd = fd, e->suspended = 0;
+    e->fd = fd;
     return S_OK;
 }
 
@@ -714,7 +718,7 @@ HRESULT CoRegisterClassObject(const GUID *clsid, void *unk, uint32_t context, ui
     pthread_mutex_lock(&lock);
     for (int i = 0; i < 8; i++)
         if (!classes[i].used) {
-            classes[i] = (ClassEntry){1, 1, -1, *clsid, unk};
+            classes[i] = (ClassEntry){1, -1, *clsid, unk};
             hr = flags & 4 /* REGCLS_SUSPENDED */ ? S_OK : listen_on(&classes[i]);
             if (hr < 0) { classes[i].used = 0; break; }
             addref(unk);
@@ -730,7 +734,7 @@ HRESULT CoResumeClassObjects(void)
     HRESULT hr = S_OK;
     pthread_mutex_lock(&lock);
     for (int i = 0; i < 8; i++)
-        if (classes[i].used && classes[i].suspended && hr >= 0) hr = listen_on(&classes[i]);
+        if (classes[i].used && classes[i].fd < 0 && hr >= 0) hr = listen_on(&classes[i]);
     pthread_mutex_unlock(&lock);
     return hr;
 }
@@ -783,7 +787,7 @@ static void *registered(const GUID *clsid, int active)
     pthread_mutex_lock(&lock);
     for (int i = 0; i < 8 && !unk; i++)
         if (active ? actives[i].used && same(&actives[i].clsid, clsid)
-                   : classes[i].used && !classes[i].suspended && same(&classes[i].clsid, clsid))
+                   : classes[i].used && classes[i].fd >= 0 && same(&classes[i].clsid, clsid))
             unk = active ? actives[i].unk : classes[i].unk;
     addref(unk);
     pthread_mutex_unlock(&lock);
@@ -893,15 +897,22 @@ static void clear_arg(VARIANT *v)
     if (v->vt == VT_BSTR) free_bstr(v->p);
 }
 
+/* ` source="..." description="..."`, from two BSTRs that it frees. */
+static void print_source(FILE *out, WCHAR *source, WCHAR *description)
+{
+    char *s = u8(source), *d = u8(description);
+    fputs(" source=", out);
+    print_text(out, s);
+    fputs(" description=", out);
+    print_text(out, d);
+    free(s), free(d), free_bstr(source), free_bstr(description);
+}
+
 static void print_exception(FILE *out, EXCEPINFO *ex)
 {
-    char *source = u8(ex->bstrSource), *description = u8(ex->bstrDescription);
-    fprintf(out, " scode=0x%08X source=", (uint32_t)ex->scode);
-    print_text(out, source);
-    fputs(" description=", out);
-    print_text(out, description);
-    free(source), free(description);
-    free_bstr(ex->bstrSource), free_bstr(ex->bstrDescription), free_bstr(ex->bstrHelpFile);
+    fprintf(out, " scode=0x%08X", (uint32_t)ex->scode);
+    print_source(out, ex->bstrSource, ex->bstrDescription);
+    free_bstr(ex->bstrHelpFile);
 }
 
 /* After a failed call that is no Invoke: the thread's error info, taken as GetErrorInfo does. */
@@ -913,12 +924,7 @@ static void print_error_info(FILE *out)
     if (!info) return;
     VCALL(info, 4, HRESULT (*)(void *, WCHAR **))(info, &source);
     VCALL(info, 5, HRESULT (*)(void *, WCHAR **))(info, &description);
-    char *s = u8(source), *d = u8(description);
-    fputs(" source=", out);
-    print_text(out, s);
-    fputs(" description=", out);
-    print_text(out, d);
-    free(s), free(d), free_bstr(source), free_bstr(description);
+    print_source(out, source, description);
     release(info);
 }
 
@@ -978,8 +984,7 @@ static void enumerate(FILE *out, const char *verb, void *e, uint32_t count)
     uint32_t fetched = 0;
     void *clone = NULL;
     HRESULT hr;
-    release(thread_error);
-    thread_error = NULL;
+    SetErrorInfo(0, NULL);
     if (count > 64) count = 64;
     if (!strcmp(verb, "next")) hr = VCALL(e, 3, HRESULT (*)(void *, uint32_t, VARIANT *, uint32_t *))(e, count, values, &fetched);
     else if (!strcmp(verb, "skip")) hr = VCALL(e, 4, HRESULT (*)(void *, uint32_t))(e, count);
@@ -1044,9 +1049,10 @@ static void request(FILE *out, const GUID *clsid, char *line)
     int n = words(line, tok, 40);
     void *target = n > 1 ? object(tok[1]) : NULL;
     if (n == 1 && (!strcmp(tok[0], "create") || !strcmp(tok[0], "active"))) {
-        void *unk = registered(clsid, tok[0][0] == 'a'), *factory = NULL, *made = NULL;
-        HRESULT hr = !unk ? (tok[0][0] == 'a' ? MK_E_UNAVAILABLE : REGDB_E_CLASSNOTREG)
-                   : tok[0][0] == 'a' ? S_OK : qi(unk, &IID_IClassFactory, &factory);
+        int active = tok[0][0] == 'a';
+        void *unk = registered(clsid, active), *factory = NULL, *made = NULL;
+        HRESULT hr = !unk ? (active ? MK_E_UNAVAILABLE : REGDB_E_CLASSNOTREG)
+                   : active ? S_OK : qi(unk, &IID_IClassFactory, &factory);
         if (hr >= 0 && factory)
             hr = VCALL(factory, 3, HRESULT (*)(void *, void *, const GUID *, void **))(factory, NULL, &IID_IDispatch, &made);
         if (hr >= 0 && !factory) made = unk, unk = NULL;
