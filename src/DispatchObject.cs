@@ -220,6 +220,9 @@ namespace Dock.Automation {
       }
       if (type == VT_EMPTY) return new Dictionary<string, object> { ["t"] = "empty" };
       if (type == VT_NULL) return new Dictionary<string, object> { ["t"] = "null" };
+      // Nothing is a VT_DISPATCH with no pointer, and is sent as nothing rather than empty.
+      if (type == VT_DISPATCH && ((vt & VT_BYREF) != 0 ? Marshal.ReadIntPtr(Marshal.ReadIntPtr(variant, 8)) : Marshal.ReadIntPtr(variant, 8)) == IntPtr.Zero)
+        return new Dictionary<string, object> { ["t"] = "nothing" };
       // A VT_DISPATCH that points at one of these wrappers comes back as the DispatchObject itself
       // and is sent as its class and handle.
       return Tagged(Marshal.GetObjectForNativeVariant(variant));

@@ -69,8 +69,10 @@ public static class Link
         finally
         {
             // Removing the entry means a late answer for a call that timed out finds nothing and
-            // is dropped.
+            // is dropped; disposing frees the kernel event that WaitHandle made (a late Set on it
+            // is harmless).
             Waiting.TryRemove(id, out _);
+            pending.Done.Dispose();
         }
     }
 

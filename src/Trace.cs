@@ -10,11 +10,12 @@ public static class Trace
         try
         {
             // The file is never created here; tracing stays off until someone creates trace.log,
-            // and write errors are swallowed so diagnostics never break a call.
+            // and write errors, a trace.log that may not be written among them, are swallowed so
+            // diagnostics never break a call.
             if (File.Exists(PathName))
                 File.AppendAllText(PathName, $"{DateTime.UtcNow:HH:mm:ss.fff} {line}{Environment.NewLine}");
         }
-        catch (IOException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
         }
     }

@@ -107,5 +107,10 @@ public class ServerTests
         sidecar.Ask("create");
         sidecar.Ask("get 1 Name", Sidecar.Ok("""{"t":"str","v":"Dock"}"""));
         Assert.Matches(@"^\d\d:\d\d:\d\d\.\d{3} _Application Invoke 1 flags=3 -> Name\n$", File.ReadAllText(log));
+        // A trace.log that may not be written (read-only, and immutable for root) leaves calls working.
+        File.SetUnixFileMode(log, UnixFileMode.UserRead);
+        System.Diagnostics.Process.Start("chattr", ["+i", log]).WaitForExit();
+        try { Assert.Equal("ok str:\"Dock\"", sidecar.Ask("get 1 Name", Sidecar.Ok("""{"t":"str","v":"Dock"}"""))); }
+        finally { System.Diagnostics.Process.Start("chattr", ["-i", log]).WaitForExit(); }
     }
 }
