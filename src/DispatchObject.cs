@@ -44,7 +44,7 @@ namespace Dock.Automation {
       lock (Live) {
         WeakReference<DispatchObject> weak;
         if (Live.TryGetValue(key, out weak) && weak.TryGetTarget(out var alive)) return alive;
-        var made = new DispatchObject(Dock.Automation.Surface.Class(cls), handle);
+        var made = new DispatchObject(Surface.Class(cls), handle);
         Live[key] = new WeakReference<DispatchObject>(made);
         if (++sinceSweep >= 256) {
           sinceSweep = 0;
@@ -124,11 +124,10 @@ namespace Dock.Automation {
 
       var put = (flags & (DISPATCH_PROPERTYPUT | DISPATCH_PROPERTYPUTREF)) != 0;
       if (put && !member.Put) return DISP_E_MEMBERNOTFOUND; // a put nothing declares is not this object's to take
-      var args = dispParams;
-      var rgvarg = Marshal.ReadIntPtr(args);
-      var rgdispid = Marshal.ReadIntPtr(args, IntPtr.Size);
-      var cArgs = Marshal.ReadInt32(args, 2 * IntPtr.Size);
-      var cNamed = Marshal.ReadInt32(args, 2 * IntPtr.Size + 4);
+      var rgvarg = Marshal.ReadIntPtr(dispParams);
+      var rgdispid = Marshal.ReadIntPtr(dispParams, IntPtr.Size);
+      var cArgs = Marshal.ReadInt32(dispParams, 2 * IntPtr.Size);
+      var cNamed = Marshal.ReadInt32(dispParams, 2 * IntPtr.Size + 4);
       try {
         object value = null;
         var positional = new List<object>();
@@ -411,7 +410,7 @@ namespace Dock.Automation {
       /// A collection whose class allows only the empty walk refuses once it has entries.
       private int? EmptyOnly(int total) {
         // An empty collection walks zero times for any class; only a non-empty one is refused.
-        if (total > 0 && Dock.Automation.Surface.IsEmptyOnlyWalk(owner.cls))
+        if (total > 0 && Surface.IsEmptyOnlyWalk(owner.cls))
           return Raise(new Dictionary<string, object> {
             ["code"] = "DockDeckNotImplementedError", ["number"] = (long)E_FAIL,
             ["message"] = owner.cls.Name + " is not enumerated with foreach once it has entries: an empty one runs zero times on PowerPoint, and the order and elements of a non-empty one were not measured -- read it by name with Item(Name)",

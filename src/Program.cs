@@ -25,7 +25,7 @@ public static class Program
                     var tlb = Arg(args, 1) ?? throw new ArgumentException("/RegServer needs the type library path");
                     Registration.Register(self, tlb);
                     Console.WriteLine("registered " + Surface.ProgId + " -> " + Registration.Key(Surface.Clsid)
-                        + " (HKCU), type library " + Arg(args, 1));
+                        + " (HKCU), type library " + tlb);
                     return 0;
                 }
 
