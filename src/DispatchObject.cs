@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Web.Script.Serialization;
-using System.Reflection;
 
 namespace Dock.Automation {
   /// <summary>

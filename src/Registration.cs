@@ -1,5 +1,4 @@
 // Per-user COM registration: a CLSID under HKCU\Software\Classes and a registered type library.
-using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using Microsoft.Win32;

@@ -1,9 +1,5 @@
 // The sidecar's view of the driving surface: the manifest (com-surface.json) embedded as a
 // resource, indexed into interfaces and their members by DISPID and by name.
-using System.Diagnostics.CodeAnalysis;
-using System.Reflection;
-using System.Runtime.InteropServices;
-using static System.Runtime.InteropServices.ComTypes.TYPEKIND;
 
 namespace Dock.Automation;
 
